@@ -6,6 +6,66 @@ namespace DALSARIO.M365Checker.Core.Analysis;
 
 public sealed record KnownPerson(string Name, string Address);
 
+/// <summary>Registrierungsdatum einer Org-Domain, oder null ohne Aussage.</summary>
+public interface IDomainAgeLookup
+{
+    Task<DateTimeOffset?> RegisteredAsync(string orgDomain, CancellationToken ct);
+}
+
+/// <summary>Ziel eines Kurzlinks, oder null ohne Aussage.</summary>
+public interface IShortLinkResolver
+{
+    Task<string?> ResolveAsync(string url, CancellationToken ct);
+}
+
+/// <summary>Kurzlink auflösen: genau ein GET, nur bis zur ersten Weiterleitung (Location-Header);
+/// die Zielseite wird nie aufgerufen.</summary>
+public sealed class HttpShortLinkResolver : IShortLinkResolver
+{
+    /// <summary>
+    /// One client is shared by all lookups. It follows no redirect, keeps no cookies and allows
+    /// 10 s per request.
+    /// </summary>
+    private static readonly HttpClient Client = new(new SocketsHttpHandler
+    {
+        AllowAutoRedirect = false, UseCookies = false, ConnectTimeout = TimeSpan.FromSeconds(10),
+    })
+    { Timeout = TimeSpan.FromSeconds(10) };
+
+    static HttpShortLinkResolver() => Client.DefaultRequestHeaders.Add("User-Agent", "DALSARIO-M365Checker");
+
+    /// <summary>Die Location einer 3xx-Antwort, absolut zum Kurzlink; sonst null.</summary>
+    public async Task<string?> ResolveAsync(string url, CancellationToken ct)
+    {
+        try
+        {
+            // "www.…" without a scheme is asked over http, as a browser would.
+            var uri = new Uri(url.Contains("://") ? url : "http://" + url);
+            // Only the headers are read; the body of the answer is never loaded.
+            using var resp = await Client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
+            return (int)resp.StatusCode is >= 300 and < 400 && resp.Headers.Location is { } loc
+                ? new Uri(uri, loc).ToString() : null;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }   // Abbruch durchreichen
+        catch { return null; }                                                            // Fail-open, auch bei Zeitüberschreitung
+    }
+}
+
+/// <summary>Listen zu Absendern.</summary>
+public static class SenderLists
+{
+    /// <summary>Freemail-Anbieter: dort kann sich jeder eine Adresse anlegen.</summary>
+    public static readonly HashSet<string> FreeMail = new() {
+        "gmail.com", "googlemail.com", "outlook.com", "outlook.de", "hotmail.com", "hotmail.de", "live.com", "live.de",
+        "msn.com", "yahoo.com", "yahoo.de", "ymail.com", "icloud.com", "me.com", "mac.com", "aol.com", "aol.de",
+        "gmx.de", "gmx.at", "gmx.net", "gmx.ch", "gmx.com", "web.de", "t-online.de", "freenet.de", "aon.at",
+        "chello.at", "mail.com", "mail.ru", "yandex.com", "yandex.ru", "proton.me", "protonmail.com", "pm.me",
+        "zoho.com", "gmx.us", "posteo.de", "mailbox.org", "tutanota.com", "tuta.io",
+    };
+
+    public static bool IsFreeMail(string domain) => FreeMail.Contains(Domains.OrgDomain(domain));
+}
+
 /// <summary>Registrierungsdatum einer Domain per RDAP (rdap.org, DENIC, IANA-Bootstrap).</summary>
 public sealed class RdapDomainAge : IDomainAgeLookup
 {

@@ -15,6 +15,13 @@ public sealed class GraphException(int status, string code, string message) : Ex
     public bool NeedsPremium => Code.Contains("NonPremium", StringComparison.OrdinalIgnoreCase) || Message.Contains("premium", StringComparison.OrdinalIgnoreCase);
 }
 
+/// <summary>Lesender Zugriff auf Microsoft Graph: eine Antwort, oder alle Einträge von "value" über alle Seiten.</summary>
+public interface IGraph
+{
+    Task<JsonElement> GetAsync(string url, CancellationToken ct);
+    Task<List<JsonElement>> GetAllAsync(string url, int max, CancellationToken ct);
+}
+
 /// <summary>Graph-Abfragen mit Drosselungs- und Wiederholungsbehandlung, Seitenfortsetzung über @odata.nextLink.</summary>
 public sealed class GraphClient(Func<CancellationToken, Task<string>> token) : IGraph
 {

@@ -3,6 +3,9 @@ using DALSARIO.M365Checker.Core.Report;
 
 namespace DALSARIO.M365Checker.Core.Tenant;
 
+/// <summary>Stufe einer Auffälligkeit, aufsteigend: der höchste Wert ist der schwerste.</summary>
+public enum Severity { Info, Mittel, Hoch, Kritisch }
+
 /// <summary>Anzeigetext zur Stufe einer Auffälligkeit.</summary>
 public static class SeverityText
 {

@@ -1,0 +1,279 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using DALSARIO.M365Checker.Core.Checks.SharedKits;
+using DALSARIO.M365Checker.Core.Mail;
+using DALSARIO.M365Checker.Core.Services.MIME;
+
+namespace DALSARIO.M365Checker.Core.Analysis;
+
+/// <summary>
+/// Prüft eine zerlegte Mail: je Mailebene Kopfdaten, Authentifizierung, Absender und Inhalt;
+/// jeder Befund bringt Punkte, ihre Summe das Urteil.
+/// </summary>
+public sealed class MailAnalyzer
+{
+    private readonly MailReport _r;
+    private readonly AnalysisOptions _o;
+    private readonly CancellationToken _ct;
+    /// <summary>Org-Domains der eigenen Domains.</summary>
+    private readonly List<string> _own;
+    /// <summary>Registrierungsdatum je Org-Domain: eine Abfrage je Domain und Prüfung.</summary>
+    private readonly Dictionary<string, DateTimeOffset?> _ages = new(StringComparer.OrdinalIgnoreCase);
+
+    private MailAnalyzer(MailReport r, AnalysisOptions o, CancellationToken ct)
+    {
+        _r = r;
+        _o = o;
+        _ct = ct;
+        _own = o.OwnDomains.Select(Domains.OrgDomain).Where(d => d.Length > 0).Distinct().ToList();
+    }
+
+    public static async Task<MailReport> AnalyzeAsync(ParsedMail mail, string sourceName, AnalysisOptions options, CancellationToken ct)
+    {
+        var r = new MailReport
+        {
+            SourceName = sourceName,
+            Subject = mail.Subject ?? "",
+            OwnDomains = options.OwnDomains,
+            AllowedDomains = options.AllowedDomains,
+            ShortLinksResolved = options.ResolveShortLinks && options.Resolver != null,
+            DomainAgeChecked = options.DomainAge != null,
+            AttachmentFolder = options.AttachmentFolder,
+            CreatedAt = DateTime.Now,
+        };
+        var a = new MailAnalyzer(r, options, ct);
+        // The outer mail is the level "Mail"; ReportWriter compares against exactly that name.
+        await a.LevelAsync(mail, "Mail");
+
+        r.Score = r.Findings.Sum(f => f.Counted);
+        r.Verdict = r.Score >= 10 ? Verdict.Phishing : r.Score >= 4 ? Verdict.Verdaechtig : Verdict.Unauffaellig;
+        (r.Summary, r.Recommendation) = r.Verdict switch
+        {
+            Verdict.Phishing => (
+                Lang.Choose("Die Mail trägt deutliche Merkmale eines Phishing- oder Betrugsversuchs.", "The message shows clear signs of a phishing or fraud attempt."),
+                Lang.Choose("Nicht antworten, keine Links und keine Anhänge öffnen; die Mail als Phishing melden und löschen.", "Do not reply, open no links and no attachments; report the message as phishing and delete it.")),
+            Verdict.Verdaechtig => (
+                Lang.Choose("Die Mail zeigt Warnzeichen, die zusammen Vorsicht verlangen.", "The message shows warning signs that together call for caution."),
+                Lang.Choose("Erst den Absender über einen bekannten Weg (Telefon) bestätigen lassen, dann Links oder Anhänge öffnen.", "Have the sender confirm through a known channel (phone) before opening links or attachments.")),
+            _ => (
+                Lang.Choose("Die technischen Merkmale zeigen keine nennenswerten Warnzeichen.", "The technical characteristics show no notable warning signs."),
+                Lang.Choose("Mit üblicher Vorsicht behandeln; bei ungewöhnlichen Bitten (Zahlung, Kennwort) trotzdem nachfragen.", "Handle with the usual care; still ask back on unusual requests (payment, password).")),
+        };
+        r.Reasons.AddRange(r.Findings.Where(f => f.Counted > 0).OrderByDescending(f => f.Points).Take(5).Select(f => f.Text));
+
+        // Named people of the own domains, one entry per address, for the address book.
+        foreach (var p in new[] { mail.From }.Concat(mail.To).Concat(mail.Cc))
+        {
+            if (p is null || p.Name.Trim().Length == 0 || !a._own.Contains(Domains.OrgDomain(Domains.DomainOf(p.Address)))) continue;
+            var address = p.Address.ToLowerInvariant();
+            if (!r.InternalPeople.Any(k => k.Address == address)) r.InternalPeople.Add(new KnownPerson(p.Name.Trim(), address));
+        }
+        return r;
+    }
+
+    /// <summary>Eine Mailebene: die äußere Mail oder eine eingebettete.</summary>
+    private async Task LevelAsync(ParsedMail m, string level)
+    {
+        var s = new MailSection { Level = level };
+        _r.Sections.Add(s);
+        AddField(s, "Format", "Format", m.Format);
+        AddField(s, "Von", "From", m.From?.ToString());
+        AddField(s, "Antwort an", "Reply-To", string.Join(", ", m.ReplyTo));
+        AddField(s, "An", "To", string.Join(", ", m.To));
+        AddField(s, "Cc", "Cc", string.Join(", ", m.Cc));
+        AddField(s, "Betreff", "Subject", m.Subject);
+        AddField(s, "Datum", "Date", m.Date);
+        AddField(s, "Return-Path", "Return-Path", m.ReturnPath);
+        AddField(s, "Message-ID", "Message-ID", m.MessageId);
+        s.Hops.AddRange(Hops(m));
+        // The first Authentication-Results header is the one the receiving tenant wrote on top.
+        s.Auth = m.Header("Authentication-Results") is { } ar ? ParseAuth(ar) : null;
+        s.Originals.AddRange(Originals(m.BodyText));
+
+        Authentication(s.Auth, level);
+        await SenderAsync(m.From, m, level);
+        foreach (var o in s.Originals) await SenderAsync(AddressParser.Parse(o.From), null, level);
+        Content(m, level);
+        Allow(s.Auth, level);
+    }
+
+    private static void AddField(MailSection s, string de, string en, string? value)
+    {
+        if (!string.IsNullOrWhiteSpace(value)) s.Fields.Add(new Field(Lang.Choose(de, en), value));
+    }
+
+    /// <summary>Ein Befund je Text und Ebene: zehn Links auf dieselbe Domain zählen einmal.</summary>
+    private void Add(int points, string text, string level)
+    {
+        if (!_r.Findings.Any(f => f.Text == text && f.Level == level)) _r.Findings.Add(new Finding(points, text, level));
+    }
+
+    /// <summary>Die Received-Kette, älteste Station zuerst.</summary>
+    internal static List<ReceivedHop> Hops(ParsedMail m)
+    {
+        var hops = new List<ReceivedHop>();
+        // Each server puts its Received line on top, so the header order is reversed.
+        foreach (var v in m.HeaderValues("Received").Reverse())
+        {
+            var from = Regex.Match(v, @"(?is)^\s*from\s+(.+?)(?=\s+(?:by|with|id|for|via)\s|;|$)");
+            var rest = from.Success ? v[(from.Index + from.Length)..] : v;
+            hops.Add(new ReceivedHop
+            {
+                No = hops.Count + 1,
+                From = from.Success ? from.Groups[1].Value.Trim() : "",
+                By = Regex.Match(rest, @"(?i)\bby\s+([^\s;()]+)").Groups[1].Value,
+                With = Regex.Match(rest, @"(?i)\bwith\s+([^\s;()]+)").Groups[1].Value,
+                Time = v.Contains(';') ? v[(v.LastIndexOf(';') + 1)..].Trim() : "",
+                Ips = from.Success ? Ips(from.Groups[1].Value) : [],
+            });
+        }
+        return hops;
+    }
+
+    /// <summary>IPv4- und IPv6-Adressen eines Textes, ohne Doppelte; "[IPv6:…]" wie bei Postfix.</summary>
+    private static List<string> Ips(string text) =>
+        Regex.Split(text, @"[\s\[\]()<>,;=]+")
+            .Select(t => Regex.Replace(t, "(?i)^ipv6:", ""))
+            // A bare number would parse as an IPv4 address, so IPv4 needs four dotted parts.
+            .Where(t => (Regex.IsMatch(t, @"^\d{1,3}(\.\d{1,3}){3}$") || t.Contains(':')) && IPAddress.TryParse(t, out _))
+            .Distinct().ToList();
+
+    internal static AuthResult ParseAuth(string v)
+    {
+        // The look-behind keeps "spf" from matching inside another key such as "smtp.spf".
+        string Get(string key) => Regex.Match(v, @"(?i)(?<![\w.])" + Regex.Escape(key) + @"\s*=\s*([^\s;()]+)").Groups[1].Value;
+        return new AuthResult
+        {
+            Spf = Get("spf").ToLowerInvariant(),
+            MailFrom = Get("smtp.mailfrom"),
+            Dkim = Get("dkim").ToLowerInvariant(),
+            DkimDomains = string.Join(",", Regex.Matches(v, @"(?i)(?<![\w.])header\.d\s*=\s*([^\s;()]+)").Select(x => x.Groups[1].Value).Distinct()),
+            Dmarc = Get("dmarc").ToLowerInvariant(),
+            HeaderFrom = Get("header.from"),
+            CompAuth = Get("compauth").ToLowerInvariant(),
+            Reason = Get("reason"),
+            Raw = v,
+        };
+    }
+
+    /// <summary>Im Text zitierte Originale: ein Block Kopfzeilen ab "Von:"/"From:" mit "Betreff:"/"Subject:".</summary>
+    internal static List<OriginalMail> Originals(string body)
+    {
+        var found = new List<OriginalMail>();
+        var lines = body.Split('\n');
+        for (var i = 0; i < lines.Length; i++)
+        {
+            if (QuotedHeader(lines[i]) is not ("from", var from)) continue;
+            var f = new Dictionary<string, string>();
+            var j = i + 1;
+            // The block ends at the first line that is not one of its header lines.
+            for (; j < lines.Length && QuotedHeader(lines[j]) is (var key, var value) && key != "from"; j++) f.TryAdd(key, value);
+            if (!f.TryGetValue("subject", out var subject)) continue;
+            found.Add(new OriginalMail(from, f.GetValueOrDefault("date"), f.GetValueOrDefault("to"), f.GetValueOrDefault("cc"), subject));
+            i = j - 1;
+        }
+        return found;
+    }
+
+    /// <summary>Eine zitierte Kopfzeile (auch mit "&gt;" oder "*" davor) als Schlüssel und Wert.</summary>
+    private static (string Key, string Value)? QuotedHeader(string line)
+    {
+        var m = Regex.Match(line, @"(?i)^[\s>*]*(von|from|gesendet|sent|datum|date|an|to|cc|betreff|subject)\s*:\**\s*(.*?)\s*$");
+        if (!m.Success) return null;
+        var key = m.Groups[1].Value.ToLowerInvariant() switch
+        {
+            "von" or "from" => "from",
+            "gesendet" or "sent" or "datum" or "date" => "date",
+            "an" or "to" => "to",
+            "cc" => "cc",
+            _ => "subject",
+        };
+        return (key, m.Groups[2].Value);
+    }
+
+    private void Authentication(AuthResult? a, string level)
+    {
+        if (a is null)
+        {
+            if (level == "Mail") Add(0, Lang.Choose("Keine Authentication-Results: die Herkunft der Mail lässt sich nicht prüfen.", "No Authentication-Results: the origin of the message cannot be checked."), level);
+            return;
+        }
+        if (a.Dmarc == "fail") Add(4, Lang.Choose($"DMARC fehlgeschlagen: {a.HeaderFrom} bestätigt diese Mail nicht", $"DMARC failed: {a.HeaderFrom} does not confirm this message"), level);
+        if (a.CompAuth == "fail") Add(3, Lang.Choose($"Microsoft-Absenderprüfung (compauth) fehlgeschlagen, Grund {a.Reason}", $"Microsoft sender check (compauth) failed, reason {a.Reason}"), level);
+        if (a.Spf == "fail") Add(2, Lang.Choose($"SPF fehlgeschlagen: der Server darf nicht für {a.MailFrom} senden", $"SPF failed: the server may not send for {a.MailFrom}"), level);
+        if (a.Spf == "softfail") Add(1, Lang.Choose($"SPF nur schwach bestanden (softfail) für {a.MailFrom}", $"SPF softfail for {a.MailFrom}"), level);
+        if (a.Dkim == "fail") Add(2, Lang.Choose($"DKIM-Signatur ungültig ({a.DkimDomains})", $"DKIM signature invalid ({a.DkimDomains})"), level);
+        if (a.Spf == "pass") _r.Positives.Add(Lang.Choose($"SPF bestanden ({a.MailFrom})", $"SPF passed ({a.MailFrom})"));
+        if (a.Dkim == "pass") _r.Positives.Add(Lang.Choose($"DKIM bestanden ({a.DkimDomains})", $"DKIM passed ({a.DkimDomains})"));
+        if (a.Dmarc == "pass") _r.Positives.Add(Lang.Choose($"DMARC bestanden ({a.HeaderFrom})", $"DMARC passed ({a.HeaderFrom})"));
+    }
+
+    /// <summary>Absender einer Ebene (mit Reply-To und Return-Path) oder eines zitierten Originals (mail = null).</summary>
+    private async Task SenderAsync(EmailAddress? from, ParsedMail? mail, string level)
+    {
+        var domain = Domains.DomainOf(from?.Address);
+        if (from is null || domain.Length == 0) return;
+        var org = Domains.OrgDomain(domain);
+        var own = _own.Contains(org);
+        var name = from.Name.Trim();
+
+        if (Domains.Lookalike(domain, _own) is { } look)
+            Add(5, Lang.Choose($"Absenderdomain {domain}: {look}", $"Sender domain {domain}: {look}"), level);
+        var sameName = _o.KnownPeople.Where(p => name.Length > 0 && p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (!own && sameName.Count > 0 && !sameName.Any(p => p.Address.Equals(from.Address, StringComparison.OrdinalIgnoreCase)))
+            Add(5, Lang.Choose($"Absender gibt sich als „{name}“ aus, schreibt aber von {from.Address}", $"Sender poses as “{name}” but writes from {from.Address}"), level);
+        foreach (var (names, brandDomains) in Domains.Brands)
+            if (names.FirstOrDefault(n => name.Contains(n, StringComparison.OrdinalIgnoreCase)) is { } brand && !brandDomains.Contains(org))
+                Add(3, Lang.Choose($"Absendername nennt „{brand}“, die Adresse gehört aber zu {org}", $"Sender name mentions “{brand}”, but the address belongs to {org}"), level);
+        foreach (var reply in mail?.ReplyTo ?? [])
+        {
+            var replyOrg = Domains.OrgDomain(Domains.DomainOf(reply.Address));
+            if (replyOrg.Length == 0 || Domains.SameParty(org, replyOrg)) continue;
+            var free = SenderLists.IsFreeMail(replyOrg);
+            Add(free ? 4 : 3, Lang.Choose($"Antworten gehen an {reply.Address}{(free ? " (Freemail)" : "")}, nicht an {org}", $"Replies go to {reply.Address}{(free ? " (free mail)" : "")}, not to {org}"), level);
+        }
+        if (SenderLists.IsFreeMail(org)) Add(1, Lang.Choose($"Absender schreibt von einem Freemail-Konto ({domain})", $"Sender writes from a free-mail account ({domain})"), level);
+        if (Domains.RiskyTlds.Contains(org.Split('.')[^1])) Add(1, Lang.Choose($"Absenderdomain {domain} hat eine oft missbrauchte Endung", $"Sender domain {domain} has a frequently abused ending"), level);
+        if (mail?.ReturnPath is { Length: > 0 } rp && Domains.OrgDomain(Domains.DomainOf(rp)) is { Length: > 0 } rpOrg && !Domains.SameParty(org, rpOrg))
+            Add(0, Lang.Choose($"Return-Path {rp} gehört zu einer anderen Partei als {org} (bei Versanddiensten üblich)", $"Return-Path {rp} belongs to another party than {org} (usual for mailing services)"), level);
+        await DomainAgeAsync(org, Lang.Choose("Absenderdomain", "Sender domain"), level);
+    }
+
+    /// <summary>Junge Domain: unter 30 Tagen +4, unter 180 Tagen +2. Eigene und Markendomains werden nie abgefragt.</summary>
+    private async Task DomainAgeAsync(string org, string what, string level)
+    {
+        if (_o.DomainAge is null || org.Length == 0 || _own.Contains(org) || Domains.Brands.Any(b => b.OwnDomains.Contains(org))) return;
+        if (!_ages.TryGetValue(org, out var registered))
+            _ages[org] = registered = await _o.DomainAge.RegisteredAsync(org, _ct);
+        if (registered is not { } reg) return;
+        var days = (int)(DateTimeOffset.Now - reg).TotalDays;
+        if (days < 180)
+            Add(days < 30 ? 4 : 2, Lang.Choose($"{what} {org} wurde erst vor {days} Tagen registriert", $"{what} {org} was registered only {days} days ago"), level);
+    }
+
+    private void Content(ParsedMail m, string level)
+    {
+        var text = (m.Subject ?? "") + "\n" + m.BodyText;
+        if (BECPhishingPatterns.PaymentUrgencyRegex().Match(text) is { Success: true } pay)
+            Add(3, Lang.Choose($"Drängt zu einer Zahlung oder neuen Bankdaten: „{pay.Value}“", $"Pushes for a payment or new bank details: “{pay.Value}”"), level);
+        if (MimeParser.GiftCardRegex().Match(text) is { Success: true } gift)
+            Add(4, Lang.Choose($"Verlangt Gutscheinkarten: „{gift.Value}“", $"Asks for gift cards: “{gift.Value}”"), level);
+    }
+
+    /// <summary>
+    /// Bestätigte Herkunft aus der Liste erlaubter Domains (DKIM d= oder SPF-Domain, je bestanden):
+    /// die Befunde der Ebene bleiben sichtbar, zählen aber nicht.
+    /// </summary>
+    private void Allow(AuthResult? a, string level)
+    {
+        if (a is null) return;
+        var origins = (a.Dkim == "pass" ? a.DkimDomains.Split(',', StringSplitOptions.RemoveEmptyEntries) : [])
+            .Concat(a.Spf == "pass" ? [a.MailFrom.Contains('@') ? Domains.DomainOf(a.MailFrom) : a.MailFrom] : []);
+        var allowed = origins.Select(d => d.ToLowerInvariant())
+            .FirstOrDefault(d => _o.AllowedDomains.Contains(d) || _o.AllowedDomains.Contains(Domains.OrgDomain(d)));
+        if (allowed is null) return;
+        for (var i = 0; i < _r.Findings.Count; i++)
+            if (_r.Findings[i].Level == level) _r.Findings[i] = _r.Findings[i] with { AllowedDomain = allowed };
+        _r.Positives.Add(Lang.Choose($"Bestätigte Herkunft {allowed} steht in der Liste erlaubter Domains", $"Confirmed origin {allowed} is on the list of allowed domains"));
+    }
+}
