@@ -209,7 +209,8 @@ public sealed class TenantChecker
     {
         var c = new TenantChecker(null!, opt, null, default);
         c._r.Country = country;
-        c._r.HomeCountries = opt.HomeCountries.Count > 0 ? opt.HomeCountries : [country];
+        // The same rule as in OrganizationAsync: without a country there are no home countries.
+        c._r.HomeCountries = opt.HomeCountries.Count > 0 ? opt.HomeCountries : country.Length > 0 ? [country] : [];
         c.AnalyzeSignIns(signIns);
         return c._r;
     }
