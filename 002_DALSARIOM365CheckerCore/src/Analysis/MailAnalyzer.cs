@@ -94,6 +94,7 @@ public sealed class MailAnalyzer
         await SenderAsync(m.From, m, level);
         foreach (var o in s.Originals) await SenderAsync(AddressParser.Parse(o.From), null, level);
         Content(m, level);
+        await LinksAsync(m, level);
         Allow(s.Auth, level);
     }
 
@@ -236,19 +237,20 @@ public sealed class MailAnalyzer
         if (Domains.RiskyTlds.Contains(org.Split('.')[^1])) Add(1, Lang.Choose($"Absenderdomain {domain} hat eine oft missbrauchte Endung", $"Sender domain {domain} has a frequently abused ending"), level);
         if (mail?.ReturnPath is { Length: > 0 } rp && Domains.OrgDomain(Domains.DomainOf(rp)) is { Length: > 0 } rpOrg && !Domains.SameParty(org, rpOrg))
             Add(0, Lang.Choose($"Return-Path {rp} gehört zu einer anderen Partei als {org} (bei Versanddiensten üblich)", $"Return-Path {rp} belongs to another party than {org} (usual for mailing services)"), level);
-        await DomainAgeAsync(org, Lang.Choose("Absenderdomain", "Sender domain"), level);
+        if (await YoungDomainAsync(org, Lang.Choose("Absenderdomain", "Sender domain")) is { } young) Add(young.Points, young.Text, level);
     }
 
     /// <summary>Junge Domain: unter 30 Tagen +4, unter 180 Tagen +2. Eigene und Markendomains werden nie abgefragt.</summary>
-    private async Task DomainAgeAsync(string org, string what, string level)
+    private async Task<(int Points, string Text)?> YoungDomainAsync(string org, string what)
     {
-        if (_o.DomainAge is null || org.Length == 0 || _own.Contains(org) || Domains.Brands.Any(b => b.OwnDomains.Contains(org))) return;
+        if (_o.DomainAge is null || org.Length == 0 || _own.Contains(org) || Domains.Brands.Any(b => b.OwnDomains.Contains(org))) return null;
         if (!_ages.TryGetValue(org, out var registered))
             _ages[org] = registered = await _o.DomainAge.RegisteredAsync(org, _ct);
-        if (registered is not { } reg) return;
+        if (registered is not { } reg) return null;
         var days = (int)(DateTimeOffset.Now - reg).TotalDays;
-        if (days < 180)
-            Add(days < 30 ? 4 : 2, Lang.Choose($"{what} {org} wurde erst vor {days} Tagen registriert", $"{what} {org} was registered only {days} days ago"), level);
+        return days < 180
+            ? (days < 30 ? 4 : 2, Lang.Choose($"{what} {org} wurde erst vor {days} Tagen registriert", $"{what} {org} was registered only {days} days ago"))
+            : null;
     }
 
     private void Content(ParsedMail m, string level)
@@ -258,6 +260,98 @@ public sealed class MailAnalyzer
             Add(3, Lang.Choose($"Drängt zu einer Zahlung oder neuen Bankdaten: „{pay.Value}“", $"Pushes for a payment or new bank details: “{pay.Value}”"), level);
         if (MimeParser.GiftCardRegex().Match(text) is { Success: true } gift)
             Add(4, Lang.Choose($"Verlangt Gutscheinkarten: „{gift.Value}“", $"Asks for gift cards: “{gift.Value}”"), level);
+    }
+
+    /// <summary>Die Rollen der Nicht-Anker-Tags, wie LinkExtractor sie als Label setzt.</summary>
+    private static readonly HashSet<string> TagLabels = ["[area]", "[form]", "[iframe]", "[frame]", "[embed]", "[object]", "[meta refresh]"];
+
+    /// <summary>Links einer Ebene: zuerst aus dem HTML, dann nackte URLs des Textes, die dort nicht schon stehen.</summary>
+    private async Task LinksAsync(ParsedMail m, string level)
+    {
+        var listed = new List<string>();
+        foreach (var (label, url) in LinkExtractor.FromHtml(m.Html ?? ""))
+        {
+            if (!IsWeb(url)) continue;
+            var tag = TagLabels.Contains(label);
+            await LinkAsync(tag ? label : "HTML", tag ? "" : label, url, level);
+            listed.Add(url);
+        }
+        foreach (var url in LinkExtractor.FromText(m.Text ?? "").Where(u => IsWeb(u) && !listed.Contains(u)))
+            await LinkAsync("Text", "", url, level);
+    }
+
+    /// <summary>Nur Webziele werden geprüft: mailto:, tel:, cid:, Anker und relative Ziele nicht.</summary>
+    private static bool IsWeb(string url) => Regex.IsMatch(url, @"(?i)^(https?://|www\.)");
+
+    private static string Host(string url) =>
+        Uri.TryCreate(url.Contains("://") ? url : "http://" + url, UriKind.Absolute, out var u) ? u.Host.Trim('[', ']').TrimEnd('.').ToLowerInvariant() : "";
+
+    /// <summary>Einen Link aufnehmen und prüfen; Source ist "HTML", "Text", die Tag-Rolle oder ein Anhang.</summary>
+    private async Task LinkAsync(string source, string text, string target, string level)
+    {
+        var link = new LinkInfo { Source = source, Text = text, Target = target };
+        _r.Links.Add(link);
+        var check = target;
+        // Microsoft SafeLinks wraps the real address into its "url" parameter.
+        if (Host(target).EndsWith("safelinks.protection.outlook.com") && Uri.TryCreate(target, UriKind.Absolute, out var safe)
+            && System.Web.HttpUtility.ParseQueryString(safe.Query)["url"] is { Length: > 0 } real)
+            link.RealTarget = check = real;
+        var targets = new List<string> { check };
+        if (Domains.IsShortener(Host(check)))
+        {
+            Note(link, 2, Lang.Choose($"Kurzlink verbirgt das Ziel ({Host(check)})", $"Short link hides the target ({Host(check)})"), level);
+            if (_r.ShortLinksResolved)
+            {
+                var location = await _o.Resolver!.ResolveAsync(check, _ct);
+                link.Resolution = location is null ? Lang.Choose("nicht aufgelöst", "not resolved") : "→ " + location;
+                if (location != null) targets.Add(link.RealTarget = location);
+            }
+        }
+        foreach (var t in targets) await CheckTargetAsync(link, t, level);
+    }
+
+    private async Task CheckTargetAsync(LinkInfo link, string url, string level)
+    {
+        var host = Host(url);
+        if (host.Length == 0) return;
+        var org = Domains.OrgDomain(host);
+        if (IPAddress.TryParse(host, out _))
+            Note(link, 3, Lang.Choose($"Link führt direkt auf die IP-Adresse {host}", $"Link points directly at the IP address {host}"), level);
+        if (Domains.Lookalike(host, _own) is { } look)
+            Note(link, 5, Lang.Choose($"Link-Ziel {host}: {look}", $"Link target {host}: {look}"), level);
+        if (Domains.FreeHostingMatch(host) is { } free)
+            Note(link, 3, Lang.Choose($"Link-Ziel {host} liegt auf Gratis-Hosting ({free}), wo jeder Seiten anlegen kann", $"Link target {host} is on free hosting ({free}) where anyone can publish pages"), level);
+        if (Domains.RiskyTlds.Contains(org.Split('.')[^1]))
+            Note(link, 1, Lang.Choose($"Link-Ziel {host} hat eine oft missbrauchte Endung", $"Link target {host} has a frequently abused ending"), level);
+        // Visible text that is itself an address: with a scheme or "www.", or a bare domain as the
+        // whole text; a file name such as "Rechnung.pdf" is no domain.
+        var shown = Regex.Match(link.Text, @"(?i)(?:https?://|\bwww\.)[^\s/?#]+|^[a-z0-9.-]+\.[a-z]{2,}(?=[/?#]|$)");
+        if (shown.Success && !Regex.IsMatch(shown.Value, @"(?i)^[^/]*\.(pdf|docx?|xlsx?|pptx?|txt|html?|jpe?g|png|gif|zip|rar|exe|msg|eml|ics)$") && Domains.OrgDomain(Host(shown.Value)) is { Length: > 0 } shownOrg && !Domains.SameParty(shownOrg, org))
+            Note(link, 4, Lang.Choose($"Sichtbarer Text zeigt {shownOrg}, Link führt zu {host}", $"Visible text shows {shownOrg}, link leads to {host}"), level);
+        foreach (var (names, brandDomains) in Domains.Brands)
+            if (names.FirstOrDefault(n => link.Text.Contains(n, StringComparison.OrdinalIgnoreCase)) is { } brand && !brandDomains.Contains(org))
+                Note(link, 3, Lang.Choose($"Linktext nennt „{brand}“, Link führt aber zu {host}", $"Link text mentions “{brand}”, but the link leads to {host}"), level);
+        switch (link.Source)
+        {
+            case "[form]":
+                Note(link, 3, Lang.Choose($"Formular sendet Eingaben an {host}", $"Form sends input to {host}"), level);
+                break;
+            case "[iframe]" or "[frame]" or "[embed]" or "[object]":
+                Note(link, 2, Lang.Choose($"Eingebetteter Inhalt {link.Source} von {host}", $"Embedded content {link.Source} from {host}"), level);
+                break;
+            case "[meta refresh]":
+                Note(link, 2, Lang.Choose($"Automatische Weiterleitung (meta refresh) zu {host}", $"Automatic redirect (meta refresh) to {host}"), level);
+                break;
+        }
+        if (await YoungDomainAsync(org, Lang.Choose("Link-Ziel", "Link target")) is { } young) Note(link, young.Points, young.Text, level);
+    }
+
+    /// <summary>Ein Befund am Link und an der Ebene.</summary>
+    private void Note(LinkInfo link, int points, string text, string level)
+    {
+        link.Notes.Add(text);
+        link.Points += points;
+        Add(points, text, level);
     }
 
     /// <summary>
