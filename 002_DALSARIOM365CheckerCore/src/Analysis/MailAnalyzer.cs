@@ -1,4 +1,6 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using DALSARIO.M365Checker.Core.Checks.SharedKits;
 using DALSARIO.M365Checker.Core.Mail;
@@ -95,6 +97,7 @@ public sealed class MailAnalyzer
         foreach (var o in s.Originals) await SenderAsync(AddressParser.Parse(o.From), null, level);
         Content(m, level);
         await LinksAsync(m, level);
+        await AttachmentsAsync(m, level);
         Allow(s.Auth, level);
     }
 
@@ -268,16 +271,23 @@ public sealed class MailAnalyzer
     /// <summary>Links einer Ebene: zuerst aus dem HTML, dann nackte URLs des Textes, die dort nicht schon stehen.</summary>
     private async Task LinksAsync(ParsedMail m, string level)
     {
+        var listed = await HtmlLinksAsync(m.Html ?? "", "HTML", level);
+        foreach (var url in LinkExtractor.FromText(m.Text ?? "").Where(u => IsWeb(u) && !listed.Contains(u)))
+            await LinkAsync("Text", "", url, level);
+    }
+
+    /// <summary>Anker mit ihrem Text unter source; die übrigen Tags mit ihrer Rolle ("[form]", in einem Anhang dahinter).</summary>
+    private async Task<List<string>> HtmlLinksAsync(string html, string source, string level)
+    {
         var listed = new List<string>();
-        foreach (var (label, url) in LinkExtractor.FromHtml(m.Html ?? ""))
+        foreach (var (label, url) in LinkExtractor.FromHtml(html))
         {
             if (!IsWeb(url)) continue;
             var tag = TagLabels.Contains(label);
-            await LinkAsync(tag ? label : "HTML", tag ? "" : label, url, level);
+            await LinkAsync(!tag ? source : source == "HTML" ? label : source + " " + label, tag ? "" : label, url, level);
             listed.Add(url);
         }
-        foreach (var url in LinkExtractor.FromText(m.Text ?? "").Where(u => IsWeb(u) && !listed.Contains(u)))
-            await LinkAsync("Text", "", url, level);
+        return listed;
     }
 
     /// <summary>Nur Webziele werden geprüft: mailto:, tel:, cid:, Anker und relative Ziele nicht.</summary>
@@ -331,7 +341,7 @@ public sealed class MailAnalyzer
         foreach (var (names, brandDomains) in Domains.Brands)
             if (names.FirstOrDefault(n => link.Text.Contains(n, StringComparison.OrdinalIgnoreCase)) is { } brand && !brandDomains.Contains(org))
                 Note(link, 3, Lang.Choose($"Linktext nennt „{brand}“, Link führt aber zu {host}", $"Link text mentions “{brand}”, but the link leads to {host}"), level);
-        switch (link.Source)
+        switch (Regex.Match(link.Source, @"\[[a-z ]+\]$").Value)
         {
             case "[form]":
                 Note(link, 3, Lang.Choose($"Formular sendet Eingaben an {host}", $"Form sends input to {host}"), level);
@@ -352,6 +362,110 @@ public sealed class MailAnalyzer
         link.Notes.Add(text);
         link.Points += points;
         Add(points, text, level);
+    }
+
+    /// <summary>
+    /// Anhänge einer Ebene, über den ganzen Bericht durchnummeriert (Tiefe zuerst): eingebettete Mails
+    /// als eigene Ebene, alles andere als .bin gespeichert und nach seinem Inhalt geprüft.
+    /// </summary>
+    private async Task AttachmentsAsync(ParsedMail m, string level)
+    {
+        foreach (var att in m.Attachments)
+        {
+            var data = att.Data ?? [];
+            var kind = FileKinds.Detect(data);
+            var a = new AttachmentInfo { No = _r.Attachments.Count + 1, Name = att.Name, MimeType = att.MimeType, Size = data.Length, Level = level };
+            _r.Attachments.Add(a);
+            if ((att.Embedded ?? (kind.Class is "msg" or "eml" ? MailLoader.Load(data) : null)) is { } embedded)
+            {
+                a.Kind = Lang.Choose("E-Mail (eingebettet)", "Email (embedded)");
+                await LevelAsync(embedded, Lang.Choose($"Anhang {a.No}: {a.Name}", $"Attachment {a.No}: {a.Name}"));
+                continue;
+            }
+            a.Kind = kind.Description;
+            a.Sha256 = Convert.ToHexStringLower(SHA256.HashData(data));
+            if (_o.AttachmentFolder != null)
+            {
+                // The folder is created only when there is something to save.
+                Directory.CreateDirectory(_o.AttachmentFolder);
+                a.SavedPath = Path.Combine(_o.AttachmentFolder, $"{a.No}_{MailCheck.SafeName(a.Name)}.bin");
+                await File.WriteAllBytesAsync(a.SavedPath, data, _ct);
+            }
+            if (att.ContentId != null && kind.Class == "bild") continue;   // Bild im Text: nur gelistet
+            await CheckAttachmentAsync(a, data, kind, level);
+        }
+    }
+
+    private async Task CheckAttachmentAsync(AttachmentInfo a, byte[] data, FileKind kind, string level)
+    {
+        var source = Lang.Choose($"Anhang {a.No}", $"Attachment {a.No}");
+        switch (kind.Class)
+        {
+            case "programm" or "skript":
+                Note(a, 5, Lang.Choose($"ausführbarer Inhalt ({kind.Description})", $"executable content ({kind.Description})"), level);
+                break;
+            case "html":
+                Note(a, 4, Lang.Choose("Webseite als Anhang – öffnet lokal im Browser, oft mit Anmeldeformular", "Web page as attachment – opens locally in the browser, often with a sign-in form"), level);
+                await HtmlLinksAsync(HtmlText.DetectEncoding(data, Encoding.UTF8).GetString(data), source, level);
+                break;
+            case "onenote":
+                Note(a, 4, Lang.Choose("OneNote-Datei – häufiger Träger von Schadcode", "OneNote file – a frequent carrier of malware"), level);
+                break;
+            case "abbild":
+                Note(a, 4, Lang.Choose("Datenträger-Abbild – umgeht den Schutz heruntergeladener Dateien", "Disk image – bypasses the protection of downloaded files"), level);
+                break;
+            case "archiv":
+                Note(a, 2, Lang.Choose("Archiv – Inhalt nicht prüfbar", "Archive – content cannot be checked"), level);
+                break;
+            case "zip":
+                var entries = Zip.Entries(data);
+                foreach (var e in entries.Where(e => !e.Encrypted))
+                    if (Zip.Read(data, e) is { } inner && FileKinds.Detect(inner) is { Class: "programm" or "skript" or "html" or "onenote" or "abbild" } k)
+                        Note(a, 5, Lang.Choose($"enthält {e.Name} ({k.Description})", $"contains {e.Name} ({k.Description})"), level);
+                if (entries.FirstOrDefault(e => e.Encrypted) is { } locked)
+                    Note(a, 3, Lang.Choose($"verschlüsselte Einträge ({locked.Name}) – Inhalt nicht prüfbar", $"encrypted entries ({locked.Name}) – content cannot be checked"), level);
+                break;
+            case "ooxml" when Zip.Entries(data).Any(e => e.Name.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase)):
+                Note(a, 4, Lang.Choose("enthält Makros", "contains macros"), level);
+                break;
+            case "ole":
+                var names = OleNames(data);
+                if (names.Overlaps(["Macros", "VBA", "_VBA_PROJECT_CUR"])) Note(a, 4, Lang.Choose("enthält Makros", "contains macros"), level);
+                if (names.Contains("EncryptedPackage")) Note(a, 3, Lang.Choose("kennwortgeschützt – Inhalt nicht prüfbar", "password-protected – content cannot be checked"), level);
+                break;
+            case "pdf":
+                // The file itself and its FlateDecode streams, where actions and links usually sit.
+                var raw = Encoding.Latin1.GetString(data);
+                var text = raw + string.Concat(Regex.Matches(raw, @"(?s)/FlateDecode.{0,300}?stream\r?\n(.*?)endstream")
+                    .Select(x => Encoding.Latin1.GetString(Inflate.Zlib(Encoding.Latin1.GetBytes(x.Groups[1].Value), 5 * 1024 * 1024))));
+                if (Regex.Match(text, @"/(JavaScript|JS|Launch|OpenAction)\b") is { Success: true } action)
+                    Note(a, 3, Lang.Choose($"PDF mit automatischer Aktion ({action.Value})", $"PDF with automatic action ({action.Value})"), level);
+                foreach (var uri in Regex.Matches(text, @"/URI\s*\(([^)]*)\)").Select(x => x.Groups[1].Value).Where(IsWeb).Distinct())
+                    await LinkAsync(source, "", uri, level);
+                break;
+            case "text":
+                foreach (var url in LinkExtractor.FromText(Encoding.UTF8.GetString(data)))
+                    await LinkAsync(source, "", url, level);
+                break;
+        }
+        var ext = Path.GetExtension(a.Name).TrimStart('.').ToLowerInvariant();
+        if (ext.Length > 0 && kind.Extensions.Length > 0 && !kind.Extensions.Contains(ext))
+            Note(a, 3, Lang.Choose($"Endung .{ext} passt nicht zum Inhalt ({kind.Description})", $"Extension .{ext} does not match the content ({kind.Description})"), level);
+    }
+
+    /// <summary>Namen aller Einträge einer OLE-Datei; eine beschädigte Datei hat keine.</summary>
+    private static HashSet<string> OleNames(byte[] data)
+    {
+        try { return new CompoundFile(data).Entries.Select(e => e.Name).ToHashSet(StringComparer.OrdinalIgnoreCase); }
+        catch (InvalidDataException) { return []; }
+    }
+
+    /// <summary>Ein Befund am Anhang und, mit seinem Namen, an der Ebene.</summary>
+    private void Note(AttachmentInfo a, int points, string text, string level)
+    {
+        a.Notes.Add(text);
+        a.Points += points;
+        Add(points, Lang.Choose($"Anhang {a.Name}: {text}", $"Attachment {a.Name}: {text}"), level);
     }
 
     /// <summary>
