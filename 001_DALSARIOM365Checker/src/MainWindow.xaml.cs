@@ -434,8 +434,8 @@ public partial class MainWindow
                 // Die Prüfung läuft im Hintergrund, die Oberfläche bleibt bedienbar.
                 result = await Task.Run(() => DALSARIO.M365Checker.Core.MailCheck.RunAsync(
                     data, name, folder, baseName, own, resolve, ext,
-                    allowed: _settings.AllowedDomains, people: _settings.InternalPeople,
-                    learn: _settings.LearnPeople));
+                    allowedDomains: _settings.AllowedDomains, internalPeople: _settings.InternalPeople,
+                    learnPeople: _settings.LearnPeople));
                 ShowBookCount();
                 // The newest check goes to the top of the history.
                 _history.Insert(0, (name, DateTime.Now, result));
@@ -479,7 +479,7 @@ public partial class MainWindow
     private static (StatusKind Kind, string Key, string Style) ByVerdict(DALSARIO.M365Checker.Core.Analysis.Verdict v) => v switch
     {
         DALSARIO.M365Checker.Core.Analysis.Verdict.Phishing => (StatusKind.Error, "Bewertung.Phishing", "Dalsario.Status.Fehler.Flaeche"),
-        DALSARIO.M365Checker.Core.Analysis.Verdict.Suspicious => (StatusKind.Warning, "Bewertung.Verdaechtig", "Dalsario.Status.Warnung.Flaeche"),
+        DALSARIO.M365Checker.Core.Analysis.Verdict.Verdaechtig => (StatusKind.Warning, "Bewertung.Verdaechtig", "Dalsario.Status.Warnung.Flaeche"),
         _ => (StatusKind.Ok, "Bewertung.Unauffaellig", "Dalsario.Status.Erfolg.Flaeche")
     };
 
@@ -507,8 +507,8 @@ public partial class MainWindow
         FileText.Text = rep.SourceName;
         SummaryText.Text = rep.Summary;
         // Bei einer unauffälligen Mail stehen die Gründe dafür in der Liste.
-        ReasonList.ItemsSource = rep.Verdict == DALSARIO.M365Checker.Core.Analysis.Verdict.Clean ? rep.Positives : null;
-        ReasonList.Visibility = rep.Verdict == DALSARIO.M365Checker.Core.Analysis.Verdict.Clean && rep.Positives.Count > 0
+        ReasonList.ItemsSource = rep.Verdict == DALSARIO.M365Checker.Core.Analysis.Verdict.Unauffaellig ? rep.Positives : null;
+        ReasonList.Visibility = rep.Verdict == DALSARIO.M365Checker.Core.Analysis.Verdict.Unauffaellig && rep.Positives.Count > 0
             ? Visibility.Visible : Visibility.Collapsed;
         RecommendationText.Text = rep.Recommendation;
 
@@ -656,13 +656,12 @@ public partial class MainWindow
             // The sign-in object is reused across runs until the tenant settings change, setup
             // runs again, or the user signs out.
             _auth ??= new DALSARIO.M365Checker.Core.Tenant.TenantAuth(_settings.ClientId!, _settings.Tenant!);
-            // The handle of this window is handed to token acquisition together with the sign-in
-            // object.
+            // The handle of this window is handed to token acquisition through the sign-in object.
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            var (report, path) = await DALSARIO.M365Checker.Core.Tenant.TenantRunner.RunAndWriteAsync(
-                _settings.ClientId!, _settings.Tenant!, TimeSpan.FromDays(_settings.TenantDays), _settings.OutputFolder,
-                () => _auth.AcquireTokenAsync(hwnd),
-                s => SetStatus(s, true), config: _settings.TenantConfig, country: _settings.HomeCountries.Count > 0 ? _settings.HomeCountries : null);
+            _auth.ParentWindow = () => hwnd;
+            var (report, path) = await DALSARIO.M365Checker.Core.Tenant.TenantCheck.RunAsync(_auth,
+                new DALSARIO.M365Checker.Core.Tenant.TenantCheckOptions { Days = _settings.TenantDays, HomeCountries = _settings.HomeCountries },
+                _settings.EffectiveOutputFolder, new Progress<string>(s => SetStatus(s, true)));
             SetStatus(() => T.Format("Status.TenantFertig", report.SignedInAs));
             ShowTenant(report);
             _tenantReportPath = path;
@@ -690,9 +689,9 @@ public partial class MainWindow
 
     private static (StatusKind Kind, string Key) BySeverity(DALSARIO.M365Checker.Core.Tenant.Severity s) => s switch
     {
-        DALSARIO.M365Checker.Core.Tenant.Severity.Critical => (StatusKind.Error, "Stufe.Kritisch"),
-        DALSARIO.M365Checker.Core.Tenant.Severity.High => (StatusKind.Error, "Stufe.Hoch"),
-        DALSARIO.M365Checker.Core.Tenant.Severity.Medium => (StatusKind.Warning, "Stufe.Mittel"),
+        DALSARIO.M365Checker.Core.Tenant.Severity.Kritisch => (StatusKind.Error, "Stufe.Kritisch"),
+        DALSARIO.M365Checker.Core.Tenant.Severity.Hoch => (StatusKind.Error, "Stufe.Hoch"),
+        DALSARIO.M365Checker.Core.Tenant.Severity.Mittel => (StatusKind.Warning, "Stufe.Mittel"),
         _ => (StatusKind.Info, "Stufe.Info")
     };
 
@@ -707,8 +706,8 @@ public partial class MainWindow
             ? (StatusKind.Ok, "Tenant.Gesamt.Ok", "Dalsario.Status.Erfolg.Flaeche")
             : r.Worst switch
             {
-                DALSARIO.M365Checker.Core.Tenant.Severity.Medium => (StatusKind.Warning, "Tenant.Gesamt.Mittel", "Dalsario.Status.Warnung.Flaeche"),
-                DALSARIO.M365Checker.Core.Tenant.Severity.Critical or DALSARIO.M365Checker.Core.Tenant.Severity.High => (StatusKind.Error, "Tenant.Gesamt.Hoch", "Dalsario.Status.Fehler.Flaeche"),
+                DALSARIO.M365Checker.Core.Tenant.Severity.Mittel => (StatusKind.Warning, "Tenant.Gesamt.Mittel", "Dalsario.Status.Warnung.Flaeche"),
+                DALSARIO.M365Checker.Core.Tenant.Severity.Kritisch or DALSARIO.M365Checker.Core.Tenant.Severity.Hoch => (StatusKind.Error, "Tenant.Gesamt.Hoch", "Dalsario.Status.Fehler.Flaeche"),
                 _ => (StatusKind.Ok, "Tenant.Gesamt.Ok", "Dalsario.Status.Erfolg.Flaeche")
             };
         TenantBadge.Style = (Style)FindResource(style);
@@ -751,28 +750,18 @@ public partial class MainWindow
         try
         {
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            var res = await DALSARIO.M365Checker.Core.Tenant.AppSetup.RunAsync(tenant,
-                async url =>
-                {
-                    // With shell execution, Process.Start can return null when an already running
-                    // program takes the URL. In that case nothing is awaited and setup goes on at
-                    // once.
-                    var browser = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                    if (browser != null) await browser.WaitForExitAsync();
-                },
-                hwnd);
-            // Der Tenant trägt hier die ID der App, schuldig bleibt er der Name,
-            // und die Ansicht nennt die Eintragung stets so.
-            _settings.ClientId = res.AppId;
-            _settings.Tenant = res.Tenant;
-            ClientIdBox.Text = res.AppId;
-            TenantBox.Text = res.Tenant;
+            // AppSetup opens the sign-in itself, tied to this window.
+            var res = await DALSARIO.M365Checker.Core.Tenant.AppSetup.RunAsync(tenant, hwnd,
+                new Progress<string>(s => SetStatus(s, true)), CancellationToken.None);
+            _settings.ClientId = res.ClientId;
+            _settings.Tenant = res.TenantId;
+            ClientIdBox.Text = res.ClientId;
+            TenantBox.Text = res.TenantId;
             _auth = null;
             SaveSettings();
             SetStatus(() => T["Status.TenantFertig"]);
             ShowNotice(StatusKind.Ok, T["Einrichtung.Fertig"],
-                T.Format("Einrichtung.FertigText", res.Page));
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(res.Page) { UseShellExecute = true });
+                T.Format("Einrichtung.FertigText", res.SignedInAs));
         }
         catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or InvalidOperationException or TimeoutException or Microsoft.Identity.Client.MsalException or ArgumentException)
         {
