@@ -113,7 +113,7 @@ public sealed class MailAnalyzer
     }
 
     /// <summary>Die Received-Kette, älteste Station zuerst.</summary>
-    internal static List<ReceivedHop> Hops(ParsedMail m)
+    private static List<ReceivedHop> Hops(ParsedMail m)
     {
         var hops = new List<ReceivedHop>();
         // Each server puts its Received line on top, so the header order is reversed.
@@ -142,7 +142,7 @@ public sealed class MailAnalyzer
             .Where(t => (Regex.IsMatch(t, @"^\d{1,3}(\.\d{1,3}){3}$") || t.Contains(':')) && IPAddress.TryParse(t, out _))
             .Distinct().ToList();
 
-    internal static AuthResult ParseAuth(string v)
+    private static AuthResult ParseAuth(string v)
     {
         // The look-behind keeps "spf" from matching inside another key such as "smtp.spf".
         string Get(string key) => Regex.Match(v, @"(?i)(?<![\w.])" + Regex.Escape(key) + @"\s*=\s*([^\s;()]+)").Groups[1].Value;
@@ -161,7 +161,7 @@ public sealed class MailAnalyzer
     }
 
     /// <summary>Im Text zitierte Originale: ein Block Kopfzeilen ab "Von:"/"From:" mit "Betreff:"/"Subject:".</summary>
-    internal static List<OriginalMail> Originals(string body)
+    private static List<OriginalMail> Originals(string body)
     {
         var found = new List<OriginalMail>();
         var lines = body.Split('\n');
