@@ -226,9 +226,8 @@ public sealed class MailAnalyzer
         var sameName = _o.KnownPeople.Where(p => name.Length > 0 && p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
         if (!own && sameName.Count > 0 && !sameName.Any(p => p.Address.Equals(from.Address, StringComparison.OrdinalIgnoreCase)))
             Add(5, Lang.Choose($"Absender gibt sich als „{name}“ aus, schreibt aber von {from.Address}", $"Sender poses as “{name}” but writes from {from.Address}"), level);
-        foreach (var (names, brandDomains) in Domains.Brands)
-            if (names.FirstOrDefault(n => name.Contains(n, StringComparison.OrdinalIgnoreCase)) is { } brand && !brandDomains.Contains(org))
-                Add(3, Lang.Choose($"Absendername nennt „{brand}“, die Adresse gehört aber zu {org}", $"Sender name mentions “{brand}”, but the address belongs to {org}"), level);
+        foreach (var brand in ForeignBrands(name, org))
+            Add(3, Lang.Choose($"Absendername nennt „{brand}“, die Adresse gehört aber zu {org}", $"Sender name mentions “{brand}”, but the address belongs to {org}"), level);
         foreach (var reply in mail?.ReplyTo ?? [])
         {
             var replyOrg = Domains.OrgDomain(Domains.DomainOf(reply.Address));
@@ -242,6 +241,11 @@ public sealed class MailAnalyzer
             Add(0, Lang.Choose($"Return-Path {rp} gehört zu einer anderen Partei als {org} (bei Versanddiensten üblich)", $"Return-Path {rp} belongs to another party than {org} (usual for mailing services)"), level);
         if (await YoungDomainAsync(org, Lang.Choose("Absenderdomain", "Sender domain")) is { } young) Add(young.Points, young.Text, level);
     }
+
+    /// <summary>Marken, die der Text nennt, obwohl org nicht zu ihren Domains gehört.</summary>
+    private static IEnumerable<string> ForeignBrands(string text, string org) =>
+        Domains.Brands.Where(b => !b.OwnDomains.Contains(org))
+            .Select(b => b.Names.FirstOrDefault(n => text.Contains(n, StringComparison.OrdinalIgnoreCase))).OfType<string>();
 
     /// <summary>Junge Domain: unter 30 Tagen +4, unter 180 Tagen +2. Eigene und Markendomains werden nie abgefragt.</summary>
     private async Task<(int Points, string Text)?> YoungDomainAsync(string org, string what)
@@ -338,9 +342,8 @@ public sealed class MailAnalyzer
         var shown = Regex.Match(link.Text, @"(?i)(?:https?://|\bwww\.)[^\s/?#]+|^[a-z0-9.-]+\.[a-z]{2,}(?=[/?#]|$)");
         if (shown.Success && !Regex.IsMatch(shown.Value, @"(?i)^[^/]*\.(pdf|docx?|xlsx?|pptx?|txt|html?|jpe?g|png|gif|zip|rar|exe|msg|eml|ics)$") && Domains.OrgDomain(Host(shown.Value)) is { Length: > 0 } shownOrg && !Domains.SameParty(shownOrg, org))
             Note(link, 4, Lang.Choose($"Sichtbarer Text zeigt {shownOrg}, Link führt zu {host}", $"Visible text shows {shownOrg}, link leads to {host}"), level);
-        foreach (var (names, brandDomains) in Domains.Brands)
-            if (names.FirstOrDefault(n => link.Text.Contains(n, StringComparison.OrdinalIgnoreCase)) is { } brand && !brandDomains.Contains(org))
-                Note(link, 3, Lang.Choose($"Linktext nennt „{brand}“, Link führt aber zu {host}", $"Link text mentions “{brand}”, but the link leads to {host}"), level);
+        foreach (var brand in ForeignBrands(link.Text, org))
+            Note(link, 3, Lang.Choose($"Linktext nennt „{brand}“, Link führt aber zu {host}", $"Link text mentions “{brand}”, but the link leads to {host}"), level);
         switch (Regex.Match(link.Source, @"\[[a-z ]+\]$").Value)
         {
             case "[form]":
