@@ -759,7 +759,7 @@ public partial class MainWindow
             TenantBox.Text = res.TenantId;
             _auth = null;
             SaveSettings();
-            SetStatus(() => T["Status.TenantFertig"]);
+            SetStatus(() => T.Format("Status.TenantFertig", res.SignedInAs));
             ShowNotice(StatusKind.Ok, T["Einrichtung.Fertig"],
                 T.Format("Einrichtung.FertigText", res.SignedInAs));
         }

@@ -96,8 +96,8 @@ public sealed class RdapDomainAge : IDomainAgeLookup
         try
         {
             // The order matters: the general service first, the .de registry next, IANA last. Each
-            // request may use the full 12 s client timeout, so a lookup that falls through all
-            // three can take about 36 s.
+            // request may use up to the 12 s client timeout, so a lookup that falls through all
+            // three can take about 36 s. A request that runs into the timeout ends the lookup with null.
             foreach (var url in new[] { $"https://rdap.org/domain/{orgDomain}",
                                         $"https://rdap.denic.de/domain/{orgDomain}",   // .de (ohne Weiterleitung)
                                         $"https://rdap.iana.org/domain/{orgDomain}" }) // IANA-Bootstrap → zuständiger Registry-Server
@@ -118,7 +118,7 @@ public sealed class RdapDomainAge : IDomainAgeLookup
             }
             return null;
         }
-        catch (OperationCanceledException) { throw; }   // Abbruch durchreichen, nicht schlucken
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }   // Abbruch durchreichen, nicht schlucken
         catch { return null; }                          // Fail-open: keine Aussage statt Absturz
     }
 

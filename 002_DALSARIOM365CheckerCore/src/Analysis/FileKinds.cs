@@ -68,8 +68,7 @@ public static class FileKinds
         // Textdateien haben keine Signatur — ab hier zählt der Inhalt. BOMs zuerst abziehen.
         string text = head.StartsWith("\u00EF\u00BB\u00BF") ? head[3..] : head;
         // For UTF-16 with a BOM, up to 4096 bytes after the BOM are decoded. "& ~1" keeps an even
-        // byte count so no half character is decoded. The text-share test further down still uses
-        // the Latin-1 head.
+        // byte count so no half character is decoded.
         if (At(d, 0, 0xFF, 0xFE) || At(d, 0, 0xFE, 0xFF))
             text = (At(d, 0, 0xFF, 0xFE) ? System.Text.Encoding.Unicode : System.Text.Encoding.BigEndianUnicode).GetString(d, 2, Math.Min(d.Length - 2, 4096) & ~1);
         // Trimmed and lower-cased, so the prefix tests ignore leading whitespace and case.
@@ -95,7 +94,7 @@ public static class FileKinds
         if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^(@echo|powershell|\$[a-z]+\s*=|wscript\.|createobject\(|function\s|var\s|const\s|let\s|sub\s|dim\s|#!/)"))
             return new(Lang.Choose("Skript", "Script"), "skript", ["js", "jse", "vbs", "vbe", "ps1", "bat", "cmd", "wsf", "hta", "sh"]);
         // Reiner Text zuletzt, sonst schluckt er alles Binäre.
-        if (head.Count(c => c == '\t' || c == '\n' || c == '\r' || (c >= ' ' && c < 127) || c >= 160) > head.Length * 0.95)
+        if (text.Count(c => c == '\t' || c == '\n' || c == '\r' || (c >= ' ' && c < 127) || c >= 160) > text.Length * 0.95)
             return new("Text", "text", ["txt", "csv", "log", "md", "json", "xml"]);
         return new(Lang.Choose("Unbekannt (Binärdaten)", "Unknown (binary data)"), "unbekannt", []);
     }

@@ -86,7 +86,7 @@ public sealed class CompoundFile
              n++)
         {
             int off = SectorOffset(d);
-            if (off < 0 || off + _ss > data.Length) break;
+            if (off < 0 || off > data.Length - _ss) break;
             // The last 4 bytes of a DIFAT sector link to the next one, so only 127 of 128 slots
             // hold FAT sectors at 512 bytes.
             for (int i = 0; i < _ss / 4 - 1 && fatSectors.Count < maxFatSectors; i++)
@@ -104,7 +104,7 @@ public sealed class CompoundFile
         for (int i = 0; i < fatSectors.Count; i++)
         {
             int off = SectorOffset(fatSectors[i]);
-            if (off < 0 || off + _ss > data.Length) continue;
+            if (off < 0 || off > data.Length - _ss) continue;
             // The offset is in bytes: i * _ss bytes equals i * entriesPerSector ints.
             Buffer.BlockCopy(data, off, _fat, i * _ss, _ss);
         }

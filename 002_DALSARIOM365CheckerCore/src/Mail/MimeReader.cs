@@ -53,7 +53,7 @@ public static class MimeReader
         // Multipart nesting beyond 30 levels is dropped silently.
         if (depth > 30) return;
         var (head, body) = Split(raw);
-        var hdr = EncodedWords.ParseHeaders(head);
+        var hdr = EncodedWords.ParseHeaders(Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(head)));
         string? Get(string n) =>
             hdr.FirstOrDefault(h => h.Name.Equals(n, StringComparison.OrdinalIgnoreCase))?.Value;
         string contentType = Get("Content-Type") ?? "text/plain";

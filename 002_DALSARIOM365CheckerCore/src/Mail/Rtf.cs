@@ -32,7 +32,7 @@ public static class Rtf
         // Uncompressed form: the payload is cut to the raw size and to the data length. A negative
         // raw size gives an empty result.
         if (sig == 0x414C454D)
-            return data[16..Math.Min(data.Length, 16 + Math.Max(0, raw))].ToArray();
+            return data[16..(int)Math.Min(data.Length, 16L + Math.Max(0, raw))].ToArray();
         if (sig != 0x75465A4C) throw new InvalidDataException("Unbekanntes RTF-Format.");
 
         // 4 KiB Ringpuffer, mit dem Prebuf vorbelegt.
@@ -128,9 +128,13 @@ public static class Rtf
                         // read as ordinary text.
                         if (i + 2 < s.Length && Uri.IsHexDigit(s[i + 1]) && Uri.IsHexDigit(s[i + 2]))
                         {
-                            byte b = Convert.ToByte(s.Substring(i + 1, 2), 16);
-                            Emit(cp.GetString([b]));
+                            // Directly following \'hh escapes are decoded together, so a lead and a
+                            // trail byte of a double-byte codepage form one character.
+                            var bytes = new List<byte> { Convert.ToByte(s.Substring(i + 1, 2), 16) };
                             i += 2;
+                            for (; i + 4 < s.Length && s[i + 1] == '\\' && s[i + 2] == '\'' && Uri.IsHexDigit(s[i + 3]) && Uri.IsHexDigit(s[i + 4]); i += 4)
+                                bytes.Add(Convert.ToByte(s.Substring(i + 3, 2), 16));
+                            Emit(cp.GetString(bytes.ToArray()));
                         }
                         break;
                     }

@@ -37,7 +37,7 @@ public sealed class DalsarioTexts
         ["Status.Warnzeichen"] = ("{0} Warnzeichen", "{0} warning sign(s)"),
         ["Status.Befunde"] = ("{0} Befunde", "{0} finding(s)"),
         ["Status.TenantPruefe"] = ("Prüfe den Tenant …", "Checking the tenant …"),
-        ["Status.TenantFertig"] = ("Tenant-Prüfung abgeschlossen.", "Tenant check finished."),
+        ["Status.TenantFertig"] = ("Tenant fertig – angemeldet als {0}.", "Tenant done – signed in as {0}."),
         ["Status.TenantEinrichten"] = ("Richte die App im Tenant ein …", "Setting up the app in the tenant …"),
         ["Status.Abgebrochen"] = ("Abgebrochen.", "Cancelled."),
         ["Status.Abgemeldet"] = ("Vom Tenant abgemeldet.", "Signed out of the tenant."),
