@@ -170,12 +170,12 @@ public class AttachmentTests
     [Fact]
     public async Task ExtensionThatDoesNotFitTheContentCountsButInlineImagesAreOnlyListed()
     {
-        var utf16 = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("Liebe Grüße\r\nMax")).ToArray();
+        var utf16 = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("Liebe Grüße\r\nhttps://notiz.example/a")).ToArray();
         var r = await AnalyzeAsync(("scan.pdf", Png, null), ("logo.gif", Png, "logo@mail"), ("bild.png", Png, null), ("notiz.txt", utf16, null));
 
         Assert.Equal(["Endung .pdf passt nicht zum Inhalt (Bild (PNG))"], r.Attachments[0].Notes);
         Assert.Equal([3, 0, 0, 0], r.Attachments.Select(a => a.Points));
         Assert.Equal("Bild (PNG)", r.Attachments[1].Kind);
-        Assert.Equal("Text", r.Attachments[3].Kind);
+        Assert.Equal(("Text", "https://notiz.example/a"), (r.Attachments[3].Kind, r.Links.Single().Target));
     }
 }

@@ -447,7 +447,7 @@ public sealed class MailAnalyzer
                     await LinkAsync(source, "", uri, level);
                 break;
             case "text":
-                foreach (var url in LinkExtractor.FromText(Encoding.UTF8.GetString(data)))
+                foreach (var url in LinkExtractor.FromText(new StreamReader(new MemoryStream(data), Encoding.UTF8).ReadToEnd()))   // BOM wählt UTF-16
                     await LinkAsync(source, "", url, level);
                 break;
         }
