@@ -1,5 +1,3 @@
-using DALSARIO.M365Checker.Core.Analysis;
-
 namespace DALSARIO.M365Checker.Core.Analysis;
 
 /// <summary>

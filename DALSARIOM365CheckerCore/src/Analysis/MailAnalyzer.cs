@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using DALSARIO.M365Checker.Core.Checks.SharedKits;
 using DALSARIO.M365Checker.Core.Mail;
-using DALSARIO.M365Checker.Core.Services.MIME;
 
 namespace DALSARIO.M365Checker.Core.Analysis;
 
@@ -265,7 +264,7 @@ public sealed class MailAnalyzer
         var text = (m.Subject ?? "") + "\n" + m.BodyText;
         if (BECPhishingPatterns.PaymentUrgencyRegex().Match(text) is { Success: true } pay)
             Add(3, Lang.Choose($"Drängt zu einer Zahlung oder neuen Bankdaten: „{pay.Value}“", $"Pushes for a payment or new bank details: “{pay.Value}”"), level);
-        if (MimeParser.GiftCardRegex().Match(text) is { Success: true } gift)
+        if (GiftCardPatterns.GiftCardRegex().Match(text) is { Success: true } gift)
             Add(4, Lang.Choose($"Verlangt Gutscheinkarten: „{gift.Value}“", $"Asks for gift cards: “{gift.Value}”"), level);
     }
 

@@ -1,8 +1,8 @@
 using System.Text.RegularExpressions;
 
-namespace DALSARIO.M365Checker.Core.Services.MIME;
+namespace DALSARIO.M365Checker.Core.Checks.SharedKits;
 
-public static partial class MimeParser
+public static partial class GiftCardPatterns
 {
     /// <summary>
     /// Case-insensitive, word-bounded match of gift-card / voucher wording
