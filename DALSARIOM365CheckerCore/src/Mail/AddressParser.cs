@@ -10,17 +10,17 @@ public static partial class AddressParser
     {
         var list = new List<EmailAddress>();
         if (string.IsNullOrWhiteSpace(s)) return list;
-        foreach (System.Text.RegularExpressions.Match _m in Item().Matches(s))
+        foreach (System.Text.RegularExpressions.Match match in Item().Matches(s))
         {
-            var part = _m.Value.Trim();
+            var part = match.Value.Trim();
             if (part.Length == 0) continue;
-            var a = AddressParser.Parse(part);
+            var a = Parse(part);
             if (a != null) list.Add(a);
         }
         return list;
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?:""(?:[^""\\]|\\.)*""|[^,""])+", System.Text.RegularExpressions.RegexOptions.None)]
+    [System.Text.RegularExpressions.GeneratedRegex(@"(?:""(?:[^""\\]|\\.)*""|[^,""])+")]
     private static partial System.Text.RegularExpressions.Regex Item();
 
     public static EmailAddress? Parse(string s)

@@ -30,9 +30,9 @@ public sealed class CompoundFile
     public List<Entry> Entries { get; } = [];
     public Entry Root => Entries[0];
 
-    private readonly byte[] _b;
-    private readonly int _ss;   // sector size
-    private readonly int _mss;  // mini sector size
+    private readonly byte[] _data;
+    private readonly int _sectorSize;
+    private readonly int _miniSectorSize;
     private readonly uint _cutoff;
     private readonly int[] _fat;
     private readonly int[] _miniFat;
@@ -51,15 +51,15 @@ public sealed class CompoundFile
     public CompoundFile(byte[] data)
     {
         if (!IsCompoundFile(data)) throw new InvalidDataException("Keine OLE-Datei.");
-        _b = data;
+        _data = data;
         ushort shift = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(30));
-        ushort midShift = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(32));
+        ushort miniShift = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(32));
         // Shift 9 gives 512-byte sectors and 12 gives 4096. The range check keeps 1 << shift
         // positive, so later divisions and offsets stay sane.
-        if (shift is < 7 or > 16 || midShift is < 2 or > 12)
+        if (shift is < 7 or > 16 || miniShift is < 2 or > 12)
             throw new InvalidDataException("Ungueltige Sektorgroesse.");
-        _ss = 1 << shift;
-        _mss = 1 << midShift;
+        _sectorSize = 1 << shift;
+        _miniSectorSize = 1 << miniShift;
 
         int dirStart = I32(data, 48);
         _cutoff = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(56));
@@ -69,7 +69,7 @@ public sealed class CompoundFile
 
         // DIFAT: die ersten 109 FAT-Sector-Nummern liegen im Header, der Rest
         // über die DIFAT-Kette.
-        int maxFatSectors = (data.Length + _ss - 1) / _ss;
+        int maxFatSectors = (data.Length + _sectorSize - 1) / _sectorSize;
         // A file of 2 MB with 512-byte sectors has at most 4096 sectors, so no header can make
         // _fat larger than the file could fill.
         var fatSectors = new List<int>();
@@ -86,27 +86,27 @@ public sealed class CompoundFile
              n++)
         {
             int off = SectorOffset(d);
-            if (off < 0 || off > data.Length - _ss) break;
+            if (off < 0 || off > data.Length - _sectorSize) break;
             // The last 4 bytes of a DIFAT sector link to the next one, so only 127 of 128 slots
             // hold FAT sectors at 512 bytes.
-            for (int i = 0; i < _ss / 4 - 1 && fatSectors.Count < maxFatSectors; i++)
+            for (int i = 0; i < _sectorSize / 4 - 1 && fatSectors.Count < maxFatSectors; i++)
             {
                 int s = I32(data, off + 4 * i);
                 if (s >= 0) fatSectors.Add(s);
             }
-            d = I32(data, off + _ss - 4);
+            d = I32(data, off + _sectorSize - 4);
         }
 
-        int entriesPerSector = _ss / 4;
+        int entriesPerSector = _sectorSize / 4;
         _fat = new int[fatSectors.Count * entriesPerSector];
         // Slots from unreadable FAT sectors stay -1 and end any chain that reaches them.
         Array.Fill(_fat, -1);
         for (int i = 0; i < fatSectors.Count; i++)
         {
             int off = SectorOffset(fatSectors[i]);
-            if (off < 0 || off > data.Length - _ss) continue;
-            // The offset is in bytes: i * _ss bytes equals i * entriesPerSector ints.
-            Buffer.BlockCopy(data, off, _fat, i * _ss, _ss);
+            if (off < 0 || off > data.Length - _sectorSize) continue;
+            // The offset is in bytes: i * _sectorSize bytes equals i * entriesPerSector ints.
+            Buffer.BlockCopy(data, off, _fat, i * _sectorSize, _sectorSize);
         }
 
         var dir = ReadChain(dirStart, -1);
@@ -150,7 +150,7 @@ public sealed class CompoundFile
     /// so that a huge sector number fails the callers' bounds checks instead of overflowing.
     /// </summary>
     private int SectorOffset(int sector) =>
-        sector < 0 ? -1 : (int)Math.Min((long)int.MaxValue, ((long)sector + 1) * _ss);
+        sector < 0 ? -1 : (int)Math.Min(int.MaxValue, ((long)sector + 1) * _sectorSize);
 
     /// <summary>Liest eine Sektor-Kette vollständig; size &gt;= 0 kürzt auf die Nutzdatenlänge.</summary>
     private byte[] ReadChain(int start, long size)
@@ -163,9 +163,9 @@ public sealed class CompoundFile
         for (; s >= 0 && s < _fat.Length && seen.Add(s); s = _fat[s])
         {
             int off = SectorOffset(s);
-            if (off < 0 || off >= _b.Length) break;
+            if (off < 0 || off >= _data.Length) break;
             // A truncated file yields a shorter last sector instead of an exception.
-            ms.Write(_b, off, Math.Min(_ss, _b.Length - off));
+            ms.Write(_data, off, Math.Min(_sectorSize, _data.Length - off));
             if (size >= 0 && ms.Length >= size) break;
         }
         var data = ms.ToArray();
@@ -184,9 +184,9 @@ public sealed class CompoundFile
              s >= 0 && s < _miniFat.Length && ms.Length < e.Size && seen.Add(s);
              s = _miniFat[s])
         {
-            long off = (long)s * _mss;
+            long off = (long)s * _miniSectorSize;
             if (off >= _mini.Length) break;
-            ms.Write(_mini, (int)off, (int)Math.Min(_mss, _mini.Length - off));
+            ms.Write(_mini, (int)off, (int)Math.Min(_miniSectorSize, _mini.Length - off));
         }
         var data = ms.ToArray();
         return data.Length > e.Size ? data[..(int)e.Size] : data;

@@ -151,10 +151,9 @@ public static class AppSetup
             }, ct);
 
         // Anmeldung der Einrichtung aus dem Cache entfernen.
-        var acc = await app.GetAccountsAsync();
         // Drops every cached account of the setup client so its token with write scopes is not
         // reused later.
-        foreach (var a in acc) await app.RemoveAsync(a);
+        foreach (var a in await app.GetAccountsAsync()) await app.RemoveAsync(a);
 
         return new Result(clientId, auth.TenantId, upn, existing.Count > 0);
     }

@@ -69,7 +69,7 @@ public sealed class TenantChecker
     };
 
     // Überwachte Protokollaktionen mit Schweregrad, Titel und Rat.
-    private static readonly (string Act, Severity S, string T, string En, string Advice, string AdviceEn)[] AuditRules =
+    private static readonly (string Act, Severity Severity, string Title, string TitleEn, string Advice, string AdviceEn)[] AuditRules =
     {
         ("Set domain authentication", Severity.Kritisch, "Domain auf Verbund umgestellt", "Domain switched to federated", "Domain auf Verbund umgestellt – klassische Hintertür. Sofort prüfen.", "Domain switched to federated – a classic backdoor. Check immediately."),
         ("Set federation settings on domain", Severity.Kritisch, "Verbundeinstellungen einer Domain geändert", "Federation settings of a domain changed", "Verbundeinstellungen geändert – klassische Hintertür. Sofort prüfen.", "Federation settings changed – a classic backdoor. Check immediately."),
@@ -486,12 +486,12 @@ public sealed class TenantChecker
             // targets are dropped.
             var target = string.Join(", ", ReadArray(a, "targetResources").Select(t => ReadString(t, "userPrincipalName") is { Length: > 0 } u ? u : ReadString(t, "displayName")).Where(x => x.Length > 0));
             var time = Local(ReadDate(a, "activityDateTime"));
-            var title = Lang.Choose(rule.T, rule.En);
+            var title = Lang.Choose(rule.Title, rule.TitleEn);
 
             // Only "success" is shortened to "ok". Any other result is shown as Graph returns it.
             audit.Rows.Add([time, title, who + (ip.Length > 0 ? " (" + ip + ")" : ""), target, ReadString(a, "result") == "success" ? "ok" : ReadString(a, "result")]);
 
-            var sev = rule.S;
+            var sev = rule.Severity;
             if (act.Equals("Consent to application", StringComparison.OrdinalIgnoreCase))
             {
                 // This relies on RolesAsync having run earlier in RunAsync. If that step was
@@ -564,8 +564,8 @@ public sealed class TenantChecker
             var named = grp.Where(x => ReadString(x, "consentType") == "Principal").Select(x => userById.GetValueOrDefault(ReadString(x, "principalId"), ReadString(x, "principalId"))).ToList();
             var who = string.Join(", ", named.Take(5));
             // The count is the number of user grants, and at most 5 names are listed.
-            var grants_ = named.Count > 0 ? Lang.Choose($"{named.Count} Benutzer: {who}", $"{named.Count} user(s): {who}") : Lang.Choose("Admin (alle Benutzer)", "Admin (all users)");
-            scopes.Rows.Add([name, pub, grants_, string.Join(" ", scp)]);
+            var consent = named.Count > 0 ? Lang.Choose($"{named.Count} Benutzer: {who}", $"{named.Count} user(s): {who}") : Lang.Choose("Admin (alle Benutzer)", "Admin (all users)");
+            scopes.Rows.Add([name, pub, consent, string.Join(" ", scp)]);
 
             if (msOwned) continue;
 
@@ -580,13 +580,13 @@ public sealed class TenantChecker
             // admin scopes falls into the second branch.
             if (AbusedApps.Any(a => name.Contains(a, StringComparison.OrdinalIgnoreCase)))
             {
-                Find(Severity.Kritisch, area, Lang.Choose("App, die bei Kontoübernahmen häufig zum Abziehen von Postfächern genutzt wird", "App often used to exfiltrate mailboxes after account takeovers"), new[] { name + ": " + grants_ }, Lang.Choose("Zustimmung sofort entfernen, betroffene Konten als übernommen behandeln.", "Remove consent immediately and treat affected accounts as compromised."));
+                Find(Severity.Kritisch, area, Lang.Choose("App, die bei Kontoübernahmen häufig zum Abziehen von Postfächern genutzt wird", "App often used to exfiltrate mailboxes after account takeovers"), new[] { name + ": " + consent }, Lang.Choose("Zustimmung sofort entfernen, betroffene Konten als übernommen behandeln.", "Remove consent immediately and treat affected accounts as compromised."));
             }
             else if (risky.Count > 0 && named.Count > 0)
             {
                 Find(verified ? Severity.Mittel : Severity.Hoch, area,
                     verified ? Lang.Choose("Benutzer haben Apps überprüfter Herausgeber Zugriff auf Mails oder Dateien gegeben", "Users granted apps from verified publishers access to mail or files") : Lang.Choose("Benutzer haben einer App ohne überprüften Herausgeber Zugriff auf Mails oder Dateien gegeben", "Users granted an app without a verified publisher access to mail or files"),
-                    new[] { $"{name} ({pub}): {string.Join(" ", risky)} – {grants_}" }, verified ? Lang.Choose("Mit den Benutzern abklären, ob die App (z. B. Mail-Programm, Postfach-Import) gewollt ist.", "Confirm with the users that the app (e.g. mail client, mailbox import) is intended.") : Lang.Choose("Prüfen, ob die App gewollt ist; sonst Zustimmung entfernen (Unternehmens-Apps → Berechtigungen) und Konto prüfen.", "Check whether the app is intended; otherwise remove consent (Enterprise applications → Permissions) and check the account."));
+                    new[] { $"{name} ({pub}): {string.Join(" ", risky)} – {consent}" }, verified ? Lang.Choose("Mit den Benutzern abklären, ob die App (z. B. Mail-Programm, Postfach-Import) gewollt ist.", "Confirm with the users that the app (e.g. mail client, mailbox import) is intended.") : Lang.Choose("Prüfen, ob die App gewollt ist; sonst Zustimmung entfernen (Unternehmens-Apps → Berechtigungen) und Konto prüfen.", "Check whether the app is intended; otherwise remove consent (Enterprise applications → Permissions) and check the account."));
             }
             else if (admin.Count > 0)
             {
@@ -888,9 +888,9 @@ public sealed class TenantChecker
             Note(Severity.Hoch, area, Lang.Choose("MFA wird nicht erzwungen (weder Sicherheitsstandards noch bedingter Zugriff mit MFA)", "MFA is not enforced (neither security defaults nor Conditional Access with MFA)"), Lang.Choose("Sicherheitsstandards einschalten oder Richtlinien für bedingten Zugriff mit MFA für alle Benutzer anlegen.", "Turn on security defaults or create Conditional Access policies requiring MFA for all users."));
 
         var auth = await _g.GetAsync("v1.0/policies/authorizationPolicy", _ct);
-        var dupr = auth.TryGetProperty("defaultUserRolePermissions", out var d) ? d : default;
+        var defaultPermissions = auth.TryGetProperty("defaultUserRolePermissions", out var d) ? d : default;
         // A legacy default grant policy lets users consent to any app.
-        if (ReadArray(dupr, "permissionGrantPoliciesAssigned").Select(x => x.GetString() ?? "").Any(g => g.EndsWith("microsoft-user-default-legacy")))
+        if (ReadArray(defaultPermissions, "permissionGrantPoliciesAssigned").Select(x => x.GetString() ?? "").Any(g => g.EndsWith("microsoft-user-default-legacy")))
             Note(Severity.Mittel, area, Lang.Choose("Benutzer dürfen beliebigen Apps Zugriff auf ihre Daten geben", "Users can grant any app access to their data"), Lang.Choose("Zustimmung durch Benutzer auf „überprüfte Herausgeber, geringe Rechte“ einschränken oder Admin-Zustimmung verlangen (Consent-Phishing).", "Limit user consent to “verified publishers, low-impact permissions” or require admin consent (consent phishing)."));
     }
 
