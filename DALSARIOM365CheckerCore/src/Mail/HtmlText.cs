@@ -40,7 +40,7 @@ public static partial class HtmlText
     {
         // Latin1 maps bytes 1:1 whatever the real encoding is, so the ASCII meta tag can be found.
         // Only the first 4096 bytes are searched.
-        var head = System.Text.Encoding.Latin1.GetString(data, 0, Math.Min(data.Length, 4096));
+        var head = Encoding.Latin1.GetString(data, 0, Math.Min(data.Length, 4096));
         var m = System.Text.RegularExpressions.Regex.Match(head, @"(?i)charset\s*=\s*[""']?([\w-]+)");
         return m.Success ? Charsets.Get(m.Groups[1].Value, fallback) : fallback;
     }

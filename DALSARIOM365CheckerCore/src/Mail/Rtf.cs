@@ -37,7 +37,7 @@ public static class Rtf
 
         // 4 KiB Ringpuffer, mit dem Prebuf vorbelegt.
         var dict = new byte[4096];
-        System.Text.Encoding.ASCII.GetBytes(Prebuf).CopyTo(dict, 0);
+        Encoding.ASCII.GetBytes(Prebuf).CopyTo(dict, 0);
         int wpos = Prebuf.Length;
 
         // The capacity is clamped to 0..16 MiB so a large or negative size in the header does not
@@ -91,11 +91,11 @@ public static class Rtf
     {
         // RTF ist 7-Bit-ASCII mit \'xx als Codepage-Bytes. Latin1 ist verlustfrei 1:1 und lässt sich später
         // bytegenau in die richtige Codepage zurückschreiben.
-        string s = System.Text.Encoding.Latin1.GetString(rtf);
+        string s = Encoding.Latin1.GetString(rtf);
         // A single \fromhtml anywhere switches the whole body into HTML mode.
         bool fromHtml = s.Contains(@"\fromhtml", StringComparison.Ordinal);
 
-        var sb = new System.Text.StringBuilder(s.Length / 2);
+        var sb = new StringBuilder(s.Length / 2);
         var stack = new Stack<State>();
         var st = new State();
 

@@ -42,7 +42,7 @@ public static class ReportWriter
         """;
 
     /// <summary>Version aus der Assembly, ohne Build-Metadaten.</summary>
-    public static string Version => typeof(ReportWriter).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "";
+    public static string Version => typeof(ReportWriter).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "";
 
     public static string ToText(MailReport r)
     {
