@@ -53,7 +53,7 @@ public partial class MainWindow
         // Die Versionsnummer steht in der Projektdatei und weder hier noch in
         // einem Ausschnitt von Hand: eine Stelle, die man vergessen kann, ist
         // eine, die irgendwann nicht zur veröffentlichten Datei passt.
-        var info = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var info = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0];
         // Everything after '+' is cut off above, so "2.1.0-beta+5f3c" becomes "2.1.0-beta".
         // Without the attribute, the version comes from ReportWriter.
@@ -443,7 +443,7 @@ public partial class MainWindow
                 ShowHistory();
                 SetStatus(() => T.Format("Status.Geprueft", name));
             }
-            catch (Exception ex) when (ex is System.IO.InvalidDataException or System.IO.IOException
+            catch (Exception ex) when (ex is InvalidDataException or IOException
                 or UnauthorizedAccessException or ArgumentException)
             {
                 // When a check fails, nothing is added to the history and the previous result
@@ -501,7 +501,8 @@ public partial class MainWindow
         MenuOpenReport.IsEnabled = MenuOpenFolder.IsEnabled = true;
 
         var (kind, key, style) = ByVerdict(rep.Verdict);
-        VerdictBadge.Style = (Style)FindResource(style);        VerdictSymbol.Text = SymbolOf(kind);
+        VerdictBadge.Style = (Style)FindResource(style);
+        VerdictSymbol.Text = SymbolOf(kind);
         VerdictText.Text = T.Format("Bewertung.MitPunkten", T[key], rep.Score);
         SubjectText.Text = string.IsNullOrWhiteSpace(rep.Subject) ? T["Ergebnis.OhneBetreff"] : rep.Subject;
         FileText.Text = rep.SourceName;
@@ -593,11 +594,11 @@ public partial class MainWindow
         HistoryTab.Header = any ? T.Format("Reiter.VerlaufAnzahl", _history.Count) : T["Reiter.Verlauf"];
     }
 
-    private void History_Open(object sender, System.Windows.Input.MouseButtonEventArgs e) => OpenSelectedHistory();
+    private void History_Open(object sender, MouseButtonEventArgs e) => OpenSelectedHistory();
 
-    private void History_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void History_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != System.Windows.Input.Key.Enter) return;
+        if (e.Key != Key.Enter) return;
         OpenSelectedHistory();
         e.Handled = true;
     }

@@ -33,15 +33,15 @@ internal static class OutlookDrop
         var files = new List<(string, byte[])>();
 
         // With no descriptor, or one not delivered as a MemoryStream, nothing is read.
-        if (data.GetData("FileGroupDescriptorW") is not MemoryStream band)
+        if (data.GetData("FileGroupDescriptorW") is not MemoryStream descriptor)
             return files;
-        var names = ReadDescriptor(band.ToArray());
+        var names = ReadDescriptor(descriptor.ToArray());
 
         // The WPF data object has no way to ask for a single FileContents item, so the COM
         // interface is used to pass lindex.
-        var raw   = (System.Runtime.InteropServices.ComTypes.IDataObject)data;
+        var raw = (System.Runtime.InteropServices.ComTypes.IDataObject)data;
         // FORMATETC.cfFormat is a short, hence the narrowing of the registered format id.
-        var cfCnt = (short)DataFormats.GetDataFormat("FileContents").Id;
+        var contentsFormat = (short)DataFormats.GetDataFormat("FileContents").Id;
 
         for (int i = 0; i < names.Count; i++)
         {
@@ -49,7 +49,7 @@ internal static class OutlookDrop
             // offered; the source picks one.
             var fmt = new System.Runtime.InteropServices.ComTypes.FORMATETC
             {
-                cfFormat = cfCnt,
+                cfFormat = contentsFormat,
                 dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT,
                 lindex   = i,
                 ptd      = IntPtr.Zero,
